@@ -61,13 +61,15 @@ namespace KNmLiIPSBD
             }
             catch (System.TimeoutException e)
             {
+                // The server may have applied the delta already, so a timeout is not retried.
+                throw new COMException(e.GetType().FullName + Message);
             }
             catch (Exception e)
             {
                 throw new COMException(e.GetType().FullName + e.Message);
             }
 
-            // Reached only after a CommunicationException or TimeoutException. The session is
+            // Reached only after a CommunicationException. The session is
             // rebuilt from the last address and login, then the call is tried once more. A second
             // failure is not caught here and reaches the COM caller unwrapped.
             InicializaServer();
@@ -179,7 +181,7 @@ namespace KNmLiIPSBD
             catch (System.TimeoutException e)
             {
                 // Here a timeout is not retried. It surfaces with the fixed inactivity message,
-                // unlike AS_ApplyUpdates and AS_GetRecords, which retry on timeout.
+                // unlike AS_GetRecords, which retries on timeout.
                 throw new COMException(e.GetType().FullName + Message);
             }
             catch (Exception e)
@@ -314,7 +316,7 @@ namespace KNmLiIPSBD
         /// Rebuilds the channel and replays the stored login. It depends on Set_Appserver and
         /// ProgramLogin having run at least once, because it reuses g_valueA, g_valueB and
         /// g_data_in. A login result of 1 is raised as a COMException carrying the service's error
-        /// text.
+        /// text, or the connection failure's message.
         /// </summary>
         private void InicializaServer()
         {
@@ -330,8 +332,9 @@ namespace KNmLiIPSBD
             g_valueA = valueA;
             g_valueB = valueB;
             
-            // Replaces the channel reference each time it runs. The previous channel is not closed
-            // here.
+            // Replaces the channel reference each time it runs, aborting the previous channel.
+            if (com != null)
+                ((System.ServiceModel.ICommunicationObject)(com)).Abort();
             com = new ServiceWrapper<ServiceReference.IKNmLiIPSWCF>(valueA, valueB).Channel;
         }
         #region Program Login
@@ -358,13 +361,13 @@ namespace KNmLiIPSBD
             {
                 p_data_out = 0;
                 p_txtError = e.Message;
-                return 0;
+                return 1;
             }
             catch (System.TimeoutException e)
             {
                 p_data_out = 0;
                 p_txtError = e.Message;
-                return 0;
+                return 1;
             }
             catch (Exception e)
             {
@@ -565,6 +568,8 @@ namespace KNmLiIPSBD
             }
             catch (System.TimeoutException e)
             {
+                // The server may have run the statement already, so a timeout is not retried.
+                throw new COMException(e.GetType().FullName + "  " + Message);
             }
             catch (Exception e)
             {

@@ -102,7 +102,7 @@ namespace KNmLiIPSBD.Tests
                 Assert.NotEmpty(error);
 
                 session.Host.Close();
-                Assert.Equal(0, session.Login(Session.Password, out error));
+                Assert.Equal(1, session.Login(Session.Password, out error));
                 Assert.NotEmpty(error);
             }
         }
@@ -158,6 +158,10 @@ namespace KNmLiIPSBD.Tests
                 object failed = session.Server.AS_ApplyUpdates(table, new object[] { new object[] { 5 } }, 0, out errors, ref ownerData);
                 Assert.Equal(1, errors);
                 Assert.Single((object[])failed);
+
+                // Under Mono a dropped session reaches the client as a timeout, which is not sent again.
+                session.Restart(Session.Password);
+                Assert.Contains("TimeoutException", Assert.Throws<COMException>(() => session.Server.AS_ApplyUpdates(table, delta, 0, out errors, ref ownerData)).Message);
             }
         }
 
@@ -288,6 +292,10 @@ namespace KNmLiIPSBD.Tests
                 string error;
                 Assert.Equal(1, session.Server.EjecutarSQL(new object[] { "SELEC 1" }, out rows, out error));
                 Assert.Contains("syntax error", error);
+
+                // Under Mono a dropped session reaches the client as a timeout, which is not sent again.
+                session.Restart(Session.Password);
+                Assert.Contains("TimeoutException", Assert.Throws<COMException>(() => session.Server.EjecutarSQL(new object[] { "DELETE FROM sentencias" }, out rows, out error)).Message);
             }
         }
 
@@ -314,9 +322,6 @@ namespace KNmLiIPSBD.Tests
                 session.Restart(Session.Password);
                 object parameters = DBNull.Value;
                 Assert.Equal(3, ((object[])Records(session.Server, table, null, ref parameters)).Length);
-
-                session.Restart(Session.Password);
-                Assert.Equal(new object[] { new object[] { 3L } }, session.Sql("SELECT COUNT(*) FROM reconexion"));
             }
         }
 
@@ -326,9 +331,8 @@ namespace KNmLiIPSBD.Tests
             using (Session session = new Session())
             {
                 session.Restart("otra");
-                object rows;
-                string error;
-                COMException e = Assert.Throws<COMException>(() => session.Server.EjecutarSQL(new object[] { "SELECT 1" }, out rows, out error));
+                object parameters = DBNull.Value;
+                COMException e = Assert.Throws<COMException>(() => Records(session.Server, "nada", null, ref parameters));
                 Assert.Equal("Usuario o clave no válidos", e.Message);
             }
         }
