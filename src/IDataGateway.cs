@@ -11,7 +11,7 @@ namespace KNmLiIPSBD
     [ComVisible(true)]
     public interface IDataGateway
     {
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string host, string port);
 
         /// <summary>
         /// Returns the service's login code. A return of 1 is treated as failure when logging in

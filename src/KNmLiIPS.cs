@@ -21,8 +21,8 @@ namespace KNmLiIPSBD
         private object g_data_in  ;
         private object g_data_out ;
         private string g_Txterror ;
-        private string g_valueA ;
-        private string g_valueB ;
+        private string g_host ;
+        private string g_port ;
         private string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
         #endregion
         #region Constructor
@@ -314,28 +314,28 @@ namespace KNmLiIPSBD
 
         /// <summary>
         /// Rebuilds the channel and replays the stored login. It depends on Set_Appserver and
-        /// ProgramLogin having run at least once, because it reuses g_valueA, g_valueB and
+        /// ProgramLogin having run at least once, because it reuses g_host, g_port and
         /// g_data_in. A login result of 1 is raised as a COMException carrying the service's error
         /// text, or the connection failure's message.
         /// </summary>
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_host, g_port);
             if (this.ProgramLogin(g_data_in, out g_data_out, out g_Txterror) ==1)
             {
                 throw new COMException(g_Txterror);
             }
         }
         #endregion
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string host, string port)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_host = host;
+            g_port = port;
             
             // Replaces the channel reference each time it runs, aborting the previous channel.
             if (com != null)
                 ((System.ServiceModel.ICommunicationObject)(com)).Abort();
-            com = new ServiceWrapper<ServiceReference.IKNmLiIPSWCF>(valueA, valueB).Channel;
+            com = new ServiceWrapper<ServiceReference.IKNmLiIPSWCF>(host, port).Channel;
         }
         #region Program Login
         public int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError)

@@ -8,15 +8,15 @@ using System.ServiceModel.Description;
 namespace KactusDiscovery
 {
     /// <summary>
-    /// Builds the session channel to the application server: valueA is its host, valueB its port,
-    /// and the service's path is the contract's name.
+    /// Builds the session channel to the application server at host and port; the service's path
+    /// is the contract's name.
     /// </summary>
     public class ServiceWrapper<T>
     {
-        public ServiceWrapper(string valueA, string valueB)
+        public ServiceWrapper(string host, string port)
         {
             ChannelFactory<T> factory = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None),
-                new EndpointAddress("net.tcp://" + valueA + ":" + valueB + "/" + typeof(T).Name));
+                new EndpointAddress("net.tcp://" + host + ":" + port + "/" + typeof(T).Name));
             KnownTypesSerializer.Apply(factory.Endpoint.Contract);
             Channel = factory.CreateChannel();
         }
