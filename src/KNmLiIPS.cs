@@ -56,7 +56,7 @@ namespace KNmLiIPSBD
             {
                 throw new COMException(e.Message);
             }
-            catch (System.ServiceModel.CommunicationException e)
+            catch (System.ServiceModel.CommunicationException)
             {
             }
             catch (System.TimeoutException e)
@@ -131,8 +131,8 @@ namespace KNmLiIPSBD
             {
                 throw new COMException(e.Message);
             }
-            catch (System.ServiceModel.CommunicationException e) { }
-            catch (System.TimeoutException e) { }
+            catch (System.ServiceModel.CommunicationException) { }
+            catch (System.TimeoutException) { }
             catch (Exception e)
             {
                 throw new COMException(e.GetType().FullName + e.Message);
@@ -175,7 +175,7 @@ namespace KNmLiIPSBD
             {
                 throw new COMException(e.Message);
             }
-            catch (System.ServiceModel.CommunicationException e)
+            catch (System.ServiceModel.CommunicationException)
             {
             }
             catch (System.TimeoutException e)
@@ -205,7 +205,7 @@ namespace KNmLiIPSBD
             {
                 throw new COMException(e.Message);
             }
-            catch (System.ServiceModel.CommunicationException e)
+            catch (System.ServiceModel.CommunicationException)
             {
             }
             catch (System.TimeoutException e)
@@ -234,7 +234,7 @@ namespace KNmLiIPSBD
             {
                 throw new COMException(e.Message);
             }
-            catch (System.ServiceModel.CommunicationException e)
+            catch (System.ServiceModel.CommunicationException)
             {
             }
             catch (System.TimeoutException e)
@@ -263,7 +263,7 @@ namespace KNmLiIPSBD
             {
                 throw new COMException(e.Message);
             }
-            catch (System.ServiceModel.CommunicationException e)
+            catch (System.ServiceModel.CommunicationException)
             {
             }
             catch (System.TimeoutException e)
@@ -563,7 +563,7 @@ namespace KNmLiIPSBD
             {
                 throw new COMException(e.Message);
             }
-            catch (System.ServiceModel.CommunicationException e)
+            catch (System.ServiceModel.CommunicationException)
             {
             }
             catch (System.TimeoutException e)
