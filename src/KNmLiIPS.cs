@@ -43,8 +43,7 @@ namespace KNmLiIPSBD
 
             try
             {
-                object Resultado;
-                Resultado = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                object Resultado = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 
                 if (Resultado == null)
                 {
@@ -73,8 +72,7 @@ namespace KNmLiIPSBD
             // rebuilt from the last address and login, then the call is tried once more. A second
             // failure is not caught here and reaches the COM caller unwrapped.
             InicializaServer();
-            object Resultado1;
-            Resultado1 = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+            object Resultado1 = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
             
             if (Resultado1 == null)
             {
@@ -106,7 +104,7 @@ namespace KNmLiIPSBD
            
             // The contract takes object[], so a single scalar value is wrapped as new object[] {
             // Params }.
-            if (Params is object[] & !(Params is System.DBNull))
+            if (Params is object[])
             {
                 parametros = (object[])(Params);
             }
@@ -119,8 +117,7 @@ namespace KNmLiIPSBD
 
             try
             {
-                object Resultado;
-                Resultado = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref parametros, ref OwnerData);
+                object Resultado = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref parametros, ref OwnerData);
                 // Params is always reset to an empty string after a successful call. Any values
                 // the service writes back into parametros are not returned to the caller.
                 Params = "";
@@ -139,8 +136,7 @@ namespace KNmLiIPSBD
             }
 
             InicializaServer();
-            object Resultado1;
-            Resultado1 = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref parametros, ref OwnerData);
+            object Resultado1 = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref parametros, ref OwnerData);
             Params = "";
             return Resultado1;
         }
@@ -286,7 +282,6 @@ namespace KNmLiIPSBD
             try
             {
                 com.AS_Execute(ProviderName, CommandText, ref Params, ref OwnerData);
-                return;
             }
             catch (System.ServiceModel.FaultException e)
             {
@@ -499,9 +494,7 @@ namespace KNmLiIPSBD
             {
                 object[] pData = (object[])(pDataIN);
 
-                int resultado = com.GenerarRMT(pData);
-
-                return resultado;
+                return com.GenerarRMT(pData);
             }
             catch (System.ServiceModel.FaultException e)
             {
